@@ -32,4 +32,36 @@ namespace BrinoZo
             }
         }
     }
+
+    public enum WifiSecurity
+    {
+        None,
+        WEP,
+        WPAPSK,
+        WPA2PSK
+    }
+
+    public enum WifiEncryption
+    {
+        None,
+        WEP,
+        TKIP,
+        AES,
+        UnSupport
+    }
+
+    public enum ConnectionResultCode
+    {
+        SUCCESS,
+        FAILED
+    }
+
+    public enum WifiSettingCheckingResultCode
+    {
+        Valid,
+        NullOrEmptyPhrase,
+        InvaidPassPhraseCharacter,
+        TooShortPassPhrase,
+        TooLongPassPhrase
+    }
 }

@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ServiceOS.NetworkSvc;
-using NativeWifi.Wlan;
+using static NativeWifi.Wlan;
 using System.Text;
 using utilities;
 using NativeWifi;
 using System.Management;
-using NativeWifi.Client.Utilities;
 
 namespace BrinoZo
 {

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using NativeWifi;
 using BrinoZo;
-using utilities.Utils;
+using static utilities.Utils;
 using static NativeWifi.Wlan;
 using static NativeWifi.WlanClient;
 

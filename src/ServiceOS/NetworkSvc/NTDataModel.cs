@@ -152,4 +152,68 @@ namespace ServiceOS.NetworkSvc
                 && Equals(stat, other.stat);
         }
     }
+
+    public enum ConnectivityState
+    {
+        UNKNOWN,
+        CONNECTED,
+        DISCONNECTED,
+        CONNECTING,
+        DISCONNECTING,
+        PORTAL
+    }
+
+    public enum NICType
+    {
+        UNKNOWN,
+        WIRED,
+        WIRELESS
+    }
+
+    public enum NTStatusType
+    {
+        Local,
+        Internet
+    }
+
+    public enum NotificationSource
+    {
+        Init,
+        Manual,
+        AutoConnect,
+        Timer,
+        NativeWifi,
+        Exception,
+        DeleteProfile,
+        NTAddressChangedEvent,
+        NTAvailabilityChangedEvent
+    }
+
+    /// <summary>
+    /// UNKNOWN comes first: default(InternetState) means there is nothing to report.
+    /// </summary>
+    public enum InternetState
+    {
+        UNKNOWN,
+        PORTAL,
+        LIMITED
+    }
+
+    public enum WifiConnectStatus
+    {
+        Connected,
+        Connecting,
+        Disconnected,
+        ErrorProfile,
+        FailedConnected
+    }
+
+    public enum NICConfigStatus
+    {
+        Unknown,
+        Successful,
+        Unsupported,
+        Failed,
+        InvalidConfiguration
+    }
 }
