@@ -459,6 +459,7 @@ namespace ServiceOS.NetworkSvc
                         }
 
                     }
+                    _apConnectionStates[wifi.SSID.ToLower()] = wifi.ConnectionStatus;
                 });
             }
         }
