@@ -1,31 +1,41 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Threading;
+using BrinoZo;
 using Microsoft.Win32;
+using NativeWifi;
+using ServiceOS.NetworkSvc;
 using Stubs;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("NetworkSvc.Tests.BeforeAbortFirst", "NetworkSvc.Tests")]
 
 namespace NetworkSvc.Tests
 {
     /// <summary>
-    /// The host's part, done once before the first test: the local test site with the framework's
+    /// The host's part, done before the first test: the local test site with the framework's
     /// default proxy pointed at it, and the Tcpip Parameters key that every Windows host has.
     /// NTManager, ConnectivityCheck and ProxyHub are process-wide, so every test runs in this one
-    /// collection, one at a time.
+    /// collection, one at a time; only the test of the abort runs before it, in a collection of its
+    /// own, as a user's connect or any joined network aborts auto-configuration for good.
     /// </summary>
     public class Host
     {
         public const string Name = "Host";
-        public const string TcpipParameters = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
+        public const string BeforeAbort = "Before auto-configuration is aborted";
 
         public static readonly ConnectTestSite Site = new ConnectTestSite();
+        public static readonly IWebProxy DefaultProxy = Site.Proxy;
 
         public Host()
         {
-            WebRequest.DefaultWebProxy = Site.Proxy;
-            Registry.LocalMachine.CreateSubKey(TcpipParameters).Dispose();
+            WebRequest.DefaultWebProxy = DefaultProxy;
+            Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters").Dispose();
         }
 
         /// <summary>
@@ -44,10 +54,77 @@ namespace NetworkSvc.Tests
             }
             return true;
         }
+
+        /// <summary>
+        /// Puts a WPA2-PSK network in the air and joins it through a scan, as a user would.
+        /// </summary>
+        public static WifiAccessPoint Join(string ssid, string key = "passphrase")
+        {
+            Air.Add(new AccessPoint { SSID = ssid, Key = key });
+            WifiAccessPoint ap = NTManager.Instance.GetAllAccessPoints().First(a => a.SSID == ssid);
+            ap.Password = key;
+            Assert.True(ap.Connect());
+            Assert.True(WaitFor(() => NTManager.Instance.GetAllConnectedAPs().Contains(ssid)));
+            return ap;
+        }
+
+        public static uint Pack(string address)
+        {
+            return BitConverter.ToUInt32(IPAddress.Parse(address).GetAddressBytes(), 0);
+        }
     }
 
     [CollectionDefinition(Host.Name)]
     public class HostCollection : ICollectionFixture<Host>
     {
+    }
+
+    [CollectionDefinition(Host.BeforeAbort)]
+    public class BeforeAbortCollection : ICollectionFixture<Host>
+    {
+    }
+
+    public class BeforeAbortFirst : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+        {
+            return testCollections.OrderBy(c => c.DisplayName == Host.BeforeAbort ? 0 : 1);
+        }
+    }
+
+    /// <summary>
+    /// Records the status notifications that reach a registered handler.
+    /// </summary>
+    public class Recorder : IDisposable
+    {
+        public readonly ConcurrentQueue<StatusNotificationData> Events = new ConcurrentQueue<StatusNotificationData>();
+
+        public Recorder(bool register = true)
+        {
+            if (register)
+            {
+                NTManager.Instance.RegisterStatusNotificationEvent(Handle);
+            }
+        }
+
+        public void Handle(StatusNotificationData data)
+        {
+            Events.Enqueue(data);
+        }
+
+        public int Count(NTStatusType type, ConnectivityState state, string ssid)
+        {
+            return Events.Count(e => e.ConnectionType == NICType.WIRELESS && e.StatusType == type && e.ConnectionStatus == state && (ssid == null || e.SSID == ssid));
+        }
+
+        public bool Saw(NTStatusType type, ConnectivityState state, string ssid = null, int seconds = 15)
+        {
+            return Host.WaitFor(() => Count(type, state, ssid) > 0, seconds);
+        }
+
+        public void Dispose()
+        {
+            NTManager.Instance.UnRegisterStatusNotificationEvent(Handle);
+        }
     }
 }
