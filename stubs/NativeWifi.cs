@@ -409,11 +409,6 @@ namespace NativeWifi
                 Background(() =>
                 {
                     Thread.Sleep(ConnectDelay);
-                    // A later Connect takes over from this one.
-                    if (attempt != Volatile.Read(ref _attempt))
-                    {
-                        return;
-                    }
                     Raise(Wlan.WlanNotificationSource.ACM, (int)Wlan.WlanNotificationCodeAcm.ConnectionStart, target.Name);
                     AccessPoint ap = Air.AccessPoints.FirstOrDefault(a => a.SSID == target.SSID && (hidden || !a.Hidden) && Accepts(a, target));
                     lock (_sync)
