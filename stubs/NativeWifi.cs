@@ -250,6 +250,7 @@ namespace NativeWifi
             public event WlanConnectionNotificationEventHandler WlanConnectionNotification;
 
             private readonly object _sync = new object();
+            private readonly object _notifying = new object();
             private readonly Dictionary<string, Profile> _profiles = new Dictionary<string, Profile>();
             private Wlan.WlanInterfaceState _state = Wlan.WlanInterfaceState.Disconnected;
             private AccessPoint _associated;
@@ -438,11 +439,17 @@ namespace NativeWifi
                 new Thread(work) { IsBackground = true }.Start();
             }
 
+            /// <summary>
+            /// Notifications reach the handlers one at a time, as from the WLAN service's one thread.
+            /// </summary>
             private void Raise(Wlan.WlanNotificationSource source, int code, string profileName)
             {
-                WlanConnectionNotification?.Invoke(
-                    new Wlan.WlanNotificationData { notificationSource = source, notificationCode = code, interfaceGuid = InterfaceGuid },
-                    new Wlan.WlanConnectionNotificationData { wlanConnectionMode = Wlan.WlanConnectionMode.Profile, profileName = profileName });
+                lock (_notifying)
+                {
+                    WlanConnectionNotification?.Invoke(
+                        new Wlan.WlanNotificationData { notificationSource = source, notificationCode = code, interfaceGuid = InterfaceGuid },
+                        new Wlan.WlanConnectionNotificationData { wlanConnectionMode = Wlan.WlanConnectionMode.Profile, profileName = profileName });
+                }
             }
 
             /// <summary>
