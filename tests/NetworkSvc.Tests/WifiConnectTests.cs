@@ -34,6 +34,19 @@ namespace NetworkSvc.Tests
         }
 
         [Fact]
+        public void ASecondConnectBeforeTheFirstStartsIsAnnouncedOnce()
+        {
+            using (Recorder recorder = new Recorder())
+            {
+                WifiAccessPoint ap = Scan("Twice5", "right-key", "right-key");
+                Assert.True(ap.Connect());
+                Assert.True(ap.Connect());
+                Assert.True(recorder.Saw(NTStatusType.Local, ConnectivityState.CONNECTED, "Twice5"));
+                Assert.Equal(1, recorder.Count(NTStatusType.Local, ConnectivityState.CONNECTING, "Twice5"));
+            }
+        }
+
+        [Fact]
         public void AWrongKeyNeverConnects()
         {
             using (Recorder recorder = new Recorder())

@@ -132,6 +132,11 @@ namespace ServiceOS.NetworkSvc
             set;
         }
 
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as WifiNotificationData);
+        }
+
         /// <summary>
         /// GetHashCode is not overridden, so hash-based collections will not group equal instances.
         /// </summary>
