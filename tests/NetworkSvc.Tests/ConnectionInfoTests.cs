@@ -19,6 +19,7 @@ namespace NetworkSvc.Tests
             IPInterfaceProperties properties = ethernet.GetIPProperties();
             UnicastIPAddressInformation address = properties.UnicastAddresses.First(u => u.Address.AddressFamily == AddressFamily.InterNetwork);
             Assert.True(NTFacility.isWiredAvailable());
+            Assert.True(NTFacility.IsNetworkAvailable());
             Assert.True(NTFacility.isWiredConnected(ethernet.Id));
 
             ConnectionInfo info = NTFacility.GetWiredConnectionInfo();

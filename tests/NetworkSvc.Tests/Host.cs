@@ -13,21 +13,24 @@ using Xunit;
 using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-[assembly: TestCollectionOrderer("NetworkSvc.Tests.BeforeAbortFirst", "NetworkSvc.Tests")]
+[assembly: TestCollectionOrderer("NetworkSvc.Tests.ByName", "NetworkSvc.Tests")]
 
 namespace NetworkSvc.Tests
 {
     /// <summary>
     /// The host's part, done before the first test: the local test site with the framework's
     /// default proxy pointed at it, and the Tcpip Parameters key that every Windows host has.
-    /// NTManager, ConnectivityCheck and ProxyHub are process-wide, so every test runs in this one
-    /// collection, one at a time; only the test of the abort runs before it, in a collection of its
-    /// own, as a user's connect or any joined network aborts auto-configuration for good.
+    /// NTManager, ConnectivityCheck and ProxyHub are process-wide, so the tests run one at a time,
+    /// nearly all in one collection. What the process can see only once runs in a collection of its
+    /// own, in the order of their names: the manager's start, the test of the abort (a user's connect
+    /// or any joined network aborts auto-configuration for good), and last its Dispose.
     /// </summary>
     public class Host
     {
-        public const string Name = "Host";
-        public const string BeforeAbort = "Before auto-configuration is aborted";
+        public const string ManagerStart = "1 the manager's start";
+        public const string BeforeAbort = "2 before auto-configuration is aborted";
+        public const string Name = "3 host";
+        public const string AfterDispose = "4 after the manager is disposed";
 
         public static readonly ConnectTestSite Site = new ConnectTestSite();
         public static readonly IWebProxy DefaultProxy = Site.Proxy;
@@ -79,16 +82,26 @@ namespace NetworkSvc.Tests
     {
     }
 
+    [CollectionDefinition(Host.ManagerStart)]
+    public class ManagerStartCollection : ICollectionFixture<Host>
+    {
+    }
+
     [CollectionDefinition(Host.BeforeAbort)]
     public class BeforeAbortCollection : ICollectionFixture<Host>
     {
     }
 
-    public class BeforeAbortFirst : ITestCollectionOrderer
+    [CollectionDefinition(Host.AfterDispose)]
+    public class AfterDisposeCollection : ICollectionFixture<Host>
+    {
+    }
+
+    public class ByName : ITestCollectionOrderer
     {
         public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
         {
-            return testCollections.OrderBy(c => c.DisplayName == Host.BeforeAbort ? 0 : 1);
+            return testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
         }
     }
 

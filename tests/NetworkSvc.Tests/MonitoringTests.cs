@@ -62,4 +62,19 @@ namespace NetworkSvc.Tests
             }
         }
     }
+
+    [Collection(Host.AfterDispose)]
+    public class DisposeTests
+    {
+        [Fact]
+        public void ADisposedManagerReportsNoMoreStatus()
+        {
+            using (Recorder recorder = new Recorder())
+            {
+                NTManager.Instance.Dispose();
+                Host.Join("Gone8");
+                Assert.False(recorder.Saw(NTStatusType.Local, ConnectivityState.CONNECTED, "Gone8", 2));
+            }
+        }
+    }
 }

@@ -1,18 +1,25 @@
+using System.Diagnostics;
 using System.ServiceProcess;
+using System.Threading.Tasks;
 using BrinoZo;
 using Xunit;
 
 namespace NetworkSvc.Tests
 {
-    [Collection(Host.Name)]
+    [Collection(Host.ManagerStart)]
     public class WlanServiceTests
     {
         [Fact]
-        public void TheManagerOpensTheWlanClientOnceTheServiceRuns()
+        public void TheManagerWaitsForTheServiceBeforeItOpensTheWlanClient()
         {
+            ServiceController service = new ServiceController("wlansvc");
+            service.Stop();
+            Task.Delay(1000).ContinueWith(_ => service.Start());
+            Stopwatch watch = Stopwatch.StartNew();
+            NTManager manager = NTManager.Instance;
+            Assert.True(watch.ElapsedMilliseconds >= 900, "the manager was made before this test");
             Assert.True(NTFacility.isNTServcieAvailable());
-            Assert.Single(NTManager.Instance.GetWirelessDevices().Result);
-            Assert.True(NTManager.Instance.IsWlanInterfacesInitialized);
+            Assert.Single(manager.GetWirelessDevices().Result);
         }
 
         [Fact]
