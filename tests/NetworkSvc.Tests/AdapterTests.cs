@@ -17,8 +17,7 @@ namespace NetworkSvc.Tests
             Assert.Equal(NetworkInterface.GetAllNetworkInterfaces().Select(n => n.Name), manager.GetDevices().Result.Select(d => d.Interface.Name));
             Assert.NotEmpty(manager.GetWiredDevices().Result);
             Assert.All(manager.GetWiredDevices().Result, d => Assert.Equal(NICType.WIRED, d.Type));
-            Assert.Equal(NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet && n.OperationalStatus == OperationalStatus.Up).Select(n => n.Name),
-                manager.GetAllConnectedWired().Result.Select(d => d.Interface.Name));
+            Assert.Equal(new[] { Host.Ethernet.Name }, manager.GetAllConnectedWired().Result.Select(d => d.Interface.Name));
             NICDevice wireless = Assert.Single(manager.GetWirelessDevices().Result);
             Assert.Equal(NICType.WIRELESS, wireless.Type);
             Assert.Equal(wireless.Interface.Id, manager.GetCurrentNICDevice().Interface.Id);

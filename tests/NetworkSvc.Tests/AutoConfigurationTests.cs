@@ -13,23 +13,11 @@ namespace NetworkSvc.Tests
     [Collection(Host.Name)]
     public class AutoConfigurationTests
     {
-        internal static NetworkInterface Ethernet => NetworkInterface.GetAllNetworkInterfaces()
-            .First(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet && n.OperationalStatus == OperationalStatus.Up);
-
-        /// <summary>
-        /// The host's part: with the Ethernet adapter disabled no wired network is connected.
-        /// </summary>
-        internal static void EnableEthernet(bool enable)
-        {
-            NetworkAdapter adapter = NetworkAdapter.GetInstances().First(a => a.GUID == Ethernet.Id);
-            Assert.Equal(0u, enable ? adapter.Enable() : adapter.Disable());
-        }
-
         [Fact]
         public void LoadNTConfigJoinsTheFirstSavedNetworkInTheAirWithoutAWiredNetwork()
         {
             Air.Add(new AccessPoint { SSID = "Saved7b", Key = "saved-key" });
-            EnableEthernet(false);
+            Host.EnableEthernet(false);
             try
             {
                 NTManager.Instance.LoadNTConfig(new List<IPV4ConfigurationMapper>(), new List<WifiNetworkMapper>
@@ -42,14 +30,14 @@ namespace NetworkSvc.Tests
             }
             finally
             {
-                EnableEthernet(true);
+                Host.EnableEthernet(true);
             }
         }
 
         [Fact]
         public void LoadNTConfigWritesTheStaticConfigurationOfTheAdapterWithThatMac()
         {
-            NetworkAdapterConfiguration ethernet = Wired.List().First(c => c.Description == Ethernet.Description);
+            NetworkAdapterConfiguration ethernet = Wired.List().First(c => c.Description == Host.Ethernet.Description);
             IPV4ConfigurationMapper config = new IPV4ConfigurationMapper
             {
                 MacAddress = Utils.ConvertMacStringToUInt64(NTFacility.formatMacAddress(ethernet.MACAddress)),
@@ -69,8 +57,7 @@ namespace NetworkSvc.Tests
             }
             finally
             {
-                Wired.EnableDHCP(ethernet.Index);
-                Wired.SetDNSServer(new HashSet<string>(ethernet.DNSServerSearchOrder ?? new string[0]), ethernet.Index);
+                WiredConfigTests.Restore(ethernet);
             }
         }
     }
@@ -87,7 +74,7 @@ namespace NetworkSvc.Tests
         {
             Air.Add(new AccessPoint { SSID = "Saved7", Key = "saved-key" });
             Air.Add(new AccessPoint { SSID = "User7", Key = "user-key" });
-            AutoConfigurationTests.EnableEthernet(false);
+            Host.EnableEthernet(false);
             try
             {
                 NTManager manager = NTManager.Instance;
@@ -103,7 +90,7 @@ namespace NetworkSvc.Tests
             }
             finally
             {
-                AutoConfigurationTests.EnableEthernet(true);
+                Host.EnableEthernet(true);
             }
         }
     }

@@ -14,8 +14,7 @@ namespace NetworkSvc.Tests
         [Fact]
         public void WiredConnectionInfoDescribesTheConnectedEthernetAdapter()
         {
-            NetworkInterface ethernet = NetworkInterface.GetAllNetworkInterfaces()
-                .First(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet && n.OperationalStatus == OperationalStatus.Up);
+            NetworkInterface ethernet = Host.Ethernet;
             IPInterfaceProperties properties = ethernet.GetIPProperties();
             UnicastIPAddressInformation address = properties.UnicastAddresses.First(u => u.Address.AddressFamily == AddressFamily.InterNetwork);
             Assert.True(NTFacility.isWiredAvailable());
@@ -41,20 +40,17 @@ namespace NetworkSvc.Tests
         [Fact]
         public void AWiredAdapterDisabledInWmiIsNotConnected()
         {
-            NetworkInterface ethernet = NetworkInterface.GetAllNetworkInterfaces()
-                .First(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet && n.OperationalStatus == OperationalStatus.Up);
-            NetworkAdapter adapter = NetworkAdapter.GetInstances().First(a => a.GUID == ethernet.Id);
-            adapter.Disable();
+            Host.EnableEthernet(false);
             try
             {
-                Assert.False(NTFacility.isWiredConnected(ethernet.Id));
+                Assert.False(NTFacility.isWiredConnected(Host.Ethernet.Id));
                 Assert.False(NTFacility.GetWiredConnectionInfo().Connected);
             }
             finally
             {
-                adapter.Enable();
+                Host.EnableEthernet(true);
             }
-            Assert.True(NTFacility.isWiredConnected(ethernet.Id));
+            Assert.True(NTFacility.isWiredConnected(Host.Ethernet.Id));
         }
 
         [Fact]

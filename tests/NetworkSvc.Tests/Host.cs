@@ -3,10 +3,12 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Threading;
 using BrinoZo;
 using Microsoft.Win32;
 using NativeWifi;
+using ROOT.CIMV2.Win32;
 using ServiceOS.NetworkSvc;
 using Stubs;
 using Xunit;
@@ -69,6 +71,21 @@ namespace NetworkSvc.Tests
             Assert.True(ap.Connect());
             Assert.True(WaitFor(() => NTManager.Instance.GetAllConnectedAPs().Contains(ssid)));
             return ap;
+        }
+
+        /// <summary>
+        /// The machine's Ethernet adapter that is up.
+        /// </summary>
+        public static NetworkInterface Ethernet => NetworkInterface.GetAllNetworkInterfaces()
+            .First(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet && n.OperationalStatus == OperationalStatus.Up);
+
+        /// <summary>
+        /// The host's part: with the Ethernet adapter disabled in WMI no wired network is connected.
+        /// </summary>
+        public static void EnableEthernet(bool enable)
+        {
+            NetworkAdapter adapter = NetworkAdapter.GetInstances().First(a => a.GUID == Ethernet.Id);
+            Assert.Equal(0u, enable ? adapter.Enable() : adapter.Disable());
         }
 
         public static uint Pack(string address)

@@ -13,8 +13,7 @@ namespace NetworkSvc.Tests
     [Collection(Host.Name)]
     public class WiredConfigTests
     {
-        private static NetworkInterface Ethernet => NetworkInterface.GetAllNetworkInterfaces()
-            .First(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet && n.OperationalStatus == OperationalStatus.Up);
+        private static NetworkAdapterConfiguration EthernetConfiguration => Wired.List().First(c => c.Description == Host.Ethernet.Description);
 
         private static NetworkAdapterConfiguration Configuration(uint index)
         {
@@ -24,7 +23,7 @@ namespace NetworkSvc.Tests
         /// <summary>
         /// DHCP hands back the machine's own addresses; the DNS list is put back as it was.
         /// </summary>
-        private static void Restore(NetworkAdapterConfiguration before)
+        internal static void Restore(NetworkAdapterConfiguration before)
         {
             Assert.True(Wired.EnableDHCP(before.Index));
             Assert.True(Wired.SetDNSServer(new HashSet<string>(before.DNSServerSearchOrder), before.Index).Success);
@@ -35,7 +34,7 @@ namespace NetworkSvc.Tests
         public void StaticAddressAndDnsChangeWhatTheListShowsUntilDhcpIsBack()
         {
             Assert.All(Wired.List(), c => Assert.True(c.IPEnabled));
-            NetworkAdapterConfiguration before = Wired.List().First(c => c.Description == Ethernet.Description);
+            NetworkAdapterConfiguration before = EthernetConfiguration;
             try
             {
                 Assert.True(Wired.SetStaticIP("10.1.2.3", "255.255.0.0", "10.1.0.1", before.Index).Success);
@@ -55,7 +54,7 @@ namespace NetworkSvc.Tests
         [Fact]
         public void InvalidSettingsAreRefusedWithWmisMessage()
         {
-            NetworkAdapterConfiguration before = Wired.List().First(c => c.Description == Ethernet.Description);
+            NetworkAdapterConfiguration before = EthernetConfiguration;
             try
             {
                 Assert.Equal(Wired.WMIErrMsg(70), Wired.SetStaticIP("10.1.2.300", "255.255.0.0", "10.1.0.1", before.Index).ResponseMessage);
@@ -80,7 +79,7 @@ namespace NetworkSvc.Tests
         [Fact]
         public void SetDnsFindsTheAdapterByItsWmiMac()
         {
-            NetworkAdapterConfiguration before = Wired.List().First(c => c.Description == Ethernet.Description);
+            NetworkAdapterConfiguration before = EthernetConfiguration;
             try
             {
                 NTFacility.setDns(new[] { "10.2.0.53", "10.2.0.54" }, before.MACAddress.ToLower());
@@ -95,8 +94,8 @@ namespace NetworkSvc.Tests
         [Fact]
         public void AConfiguredDeviceChangesItsWmiConfiguration()
         {
-            NICDevice device = NTManager.Instance.GetWiredDevices().Result.First(d => d.Interface.Id == Ethernet.Id);
-            NetworkAdapterConfiguration before = Wired.List().First(c => c.Description == Ethernet.Description);
+            NICDevice device = NTManager.Instance.GetWiredDevices().Result.First(d => d.Interface.Id == Host.Ethernet.Id);
+            NetworkAdapterConfiguration before = EthernetConfiguration;
             try
             {
                 device.Configure(IPAddress.Parse("10.3.0.7"), IPAddress.Parse("255.255.255.0"), IPAddress.Parse("10.3.0.1"),
@@ -125,8 +124,8 @@ namespace NetworkSvc.Tests
         [Fact]
         public void TheDriverInformationNamesTheDriverOfTheDevice()
         {
-            NICDevice device = NTManager.Instance.GetWiredDevices().Result.First(d => d.Interface.Id == Ethernet.Id);
-            Assert.True(Directory.Exists($"/sys/class/net/{Ethernet.Name}/device"), "this machine tells nothing of its adapter's device");
+            NICDevice device = NTManager.Instance.GetWiredDevices().Result.First(d => d.Interface.Id == Host.Ethernet.Id);
+            Assert.True(Directory.Exists($"/sys/class/net/{Host.Ethernet.Name}/device"), "this machine tells nothing of its adapter's device");
             DriverInformation driver = device.GetDriverInfo().Result;
             Assert.False(string.IsNullOrEmpty(driver.Name));
             Assert.True(File.Exists(driver.Path));
