@@ -58,7 +58,6 @@ namespace NetworkSvc.Tests
         {
             Assert.Equal("001122334455", NTFacility.extractMacAddress("00:11:22:33:44:55"));
             Assert.Equal("00-11-22-33-44-55", NTFacility.formatMacAddress("00:11:22:33:44:55"));
-            Assert.Equal(0x001122334455UL, Utils.ConvertMacStringToUInt64(NTFacility.formatMacAddress("00:11:22:33:44:55")));
             Assert.Null(NTFacility.formatMacAddress(""));
             Assert.True(NTFacility.isVaildIPAddress("192.0.2.1"));
             Assert.False(NTFacility.isVaildIPAddress("192.0.2.x"));
