@@ -61,13 +61,22 @@ namespace NetworkSvc.Tests
         }
 
         /// <summary>
+        /// Puts a WPA2-PSK network in the air and gives it from a scan, with the password a user typed.
+        /// </summary>
+        public static WifiAccessPoint Scan(string ssid, string key, string password)
+        {
+            Air.Add(new AccessPoint { SSID = ssid, Key = key });
+            WifiAccessPoint ap = NTManager.Instance.GetAllAccessPoints().First(a => a.SSID == ssid);
+            ap.Password = password;
+            return ap;
+        }
+
+        /// <summary>
         /// Puts a WPA2-PSK network in the air and joins it through a scan, as a user would.
         /// </summary>
         public static WifiAccessPoint Join(string ssid, string key = "passphrase")
         {
-            Air.Add(new AccessPoint { SSID = ssid, Key = key });
-            WifiAccessPoint ap = NTManager.Instance.GetAllAccessPoints().First(a => a.SSID == ssid);
-            ap.Password = key;
+            WifiAccessPoint ap = Scan(ssid, key, key);
             Assert.True(ap.Connect());
             Assert.True(WaitFor(() => NTManager.Instance.GetAllConnectedAPs().Contains(ssid)));
             return ap;

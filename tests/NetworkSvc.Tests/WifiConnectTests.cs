@@ -9,20 +9,12 @@ namespace NetworkSvc.Tests
     [Collection(Host.Name)]
     public class WifiConnectTests
     {
-        private static WifiAccessPoint Scan(string ssid, string key, string password)
-        {
-            Air.Add(new AccessPoint { SSID = ssid, Key = key });
-            WifiAccessPoint ap = NTManager.Instance.GetAllAccessPoints().First(a => a.SSID == ssid);
-            ap.Password = password;
-            return ap;
-        }
-
         [Fact]
         public void ConnectWithTheRightKeyReportsConnectingThenConnected()
         {
             using (Recorder recorder = new Recorder())
             {
-                WifiAccessPoint ap = Scan("Home5", "right-key", "right-key");
+                WifiAccessPoint ap = Host.Scan("Home5", "right-key", "right-key");
                 Assert.True(ap.Connect());
                 Assert.Equal(ConnectionResultCode.SUCCESS, ap.ConnectionResult);
                 Assert.True(recorder.Saw(NTStatusType.Local, ConnectivityState.CONNECTED, "Home5"));
@@ -38,7 +30,7 @@ namespace NetworkSvc.Tests
         {
             using (Recorder recorder = new Recorder())
             {
-                WifiAccessPoint ap = Scan("Twice5", "right-key", "right-key");
+                WifiAccessPoint ap = Host.Scan("Twice5", "right-key", "right-key");
                 Assert.True(ap.Connect());
                 Assert.True(ap.Connect());
                 Assert.True(recorder.Saw(NTStatusType.Local, ConnectivityState.CONNECTED, "Twice5"));
@@ -51,7 +43,7 @@ namespace NetworkSvc.Tests
         {
             using (Recorder recorder = new Recorder())
             {
-                WifiAccessPoint ap = Scan("Wrong5", "right-key", "wrong-key");
+                WifiAccessPoint ap = Host.Scan("Wrong5", "right-key", "wrong-key");
                 Assert.True(ap.Connect());
                 Assert.False(recorder.Saw(NTStatusType.Local, ConnectivityState.CONNECTED, "Wrong5", 3));
                 Assert.DoesNotContain("Wrong5", NTManager.Instance.GetAllConnectedAPs());
@@ -62,7 +54,7 @@ namespace NetworkSvc.Tests
         [Fact]
         public void AKeyTheProfileRejectsIsAWrongPassword()
         {
-            WifiAccessPoint ap = Scan("Short5", "right-key", "short");
+            WifiAccessPoint ap = Host.Scan("Short5", "right-key", "short");
             Assert.False(ap.Connect());
             Assert.True(ap.WrongPassword);
             Assert.Equal(ConnectionResultCode.FAILED, ap.ConnectionResult);
