@@ -107,6 +107,7 @@ namespace BrinoZo
         {
             _nativeCode = nativeCode;
             _ipAddress = ipAddress;
+            _roundTripTime = duration;
             // Native status codes that IPStatus does not define leave the status as Unknown.
             if (Enum.IsDefined(typeof(IPStatus), replystatus))
                 _status = (IPStatus)replystatus;
