@@ -1,8 +1,9 @@
 // Stand-in for the connectivity test site (http://www.msftconnecttest.com/connecttest.txt) as a
 // caller reaches it through a proxy. Nothing here may leave this machine, so the host points
-// WebRequest.DefaultWebProxy at this listener on a 127.0.0.1 port, which answers every request as
-// the site would. (Mono's HttpListener matches a proxied request's absolute URL only under a
-// wildcard prefix, which listens on every address, so this is a plain TCP listener.)
+// WebRequest.DefaultWebProxy at this listener on a 127.0.0.1 port, which answers requests as the
+// site would: its URL with the page, any other URL with 404. (Mono's HttpListener matches a
+// proxied request's absolute URL only under a wildcard prefix, which listens on every address, so
+// this is a plain TCP listener.)
 using System;
 using System.IO;
 using System.Net;
@@ -15,6 +16,7 @@ namespace Stubs
     public class ConnectTestSite
     {
         public const string SiteText = "Microsoft Connect Test";
+        public const string SiteUrl = "http://www.msftconnecttest.com/connecttest.txt";
 
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
 
@@ -64,6 +66,9 @@ namespace Stubs
                 StreamReader reader = new StreamReader(stream, Encoding.ASCII);
                 const string basic = "Proxy-Authorization: Basic ";
                 string credentials = null;
+                // The request line of a proxied request names the absolute URL.
+                string[] request = (reader.ReadLine() ?? string.Empty).Split(' ');
+                bool found = request.Length > 1 && request[1] == SiteUrl;
                 for (string line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
                 {
                     if (line.StartsWith(basic, StringComparison.OrdinalIgnoreCase))
@@ -73,9 +78,9 @@ namespace Stubs
                     }
                 }
                 bool refuse = AskForCredentials && credentials == null;
-                byte[] body = Encoding.UTF8.GetBytes(refuse ? string.Empty : Page);
-                string head = (refuse ? "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"proxy\"\r\n" : "HTTP/1.1 200 OK\r\n")
-                    + $"Content-Type: text/plain\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n";
+                byte[] body = Encoding.UTF8.GetBytes(refuse || !found ? string.Empty : Page);
+                string head = (refuse ? "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"proxy\"\r\n" : found ? "HTTP/1.1 200 OK\r\n" : "HTTP/1.1 404 Not Found\r\n")
+                    + $"Content-Type: text/plain\r\nContent-Length: {body.Length}\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n";
                 byte[] headBytes = Encoding.ASCII.GetBytes(head);
                 stream.Write(headBytes, 0, headBytes.Length);
                 stream.Write(body, 0, body.Length);
