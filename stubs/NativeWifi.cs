@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 
 namespace NativeWifi
@@ -250,12 +251,12 @@ namespace NativeWifi
             public event WlanConnectionNotificationEventHandler WlanConnectionNotification;
 
             private readonly object _sync = new object();
-            private readonly object _notifying = new object();
             private readonly Dictionary<string, Profile> _profiles = new Dictionary<string, Profile>();
             private Wlan.WlanInterfaceState _state = Wlan.WlanInterfaceState.Disconnected;
             private AccessPoint _associated;
             private Profile _associatedProfile;
             private int _attempt;
+            private Task _work = Task.CompletedTask;
 
             internal WlanInterface(int number)
             {
@@ -434,22 +435,23 @@ namespace NativeWifi
                 });
             }
 
-            private static void Background(ThreadStart work)
+            /// <summary>
+            /// Background work runs one item at a time, in the order it was asked for, as on the WLAN
+            /// service's one thread.
+            /// </summary>
+            private void Background(Action work)
             {
-                new Thread(work) { IsBackground = true }.Start();
+                lock (_sync)
+                {
+                    _work = _work.ContinueWith(_ => work(), TaskScheduler.Default);
+                }
             }
 
-            /// <summary>
-            /// Notifications reach the handlers one at a time, as from the WLAN service's one thread.
-            /// </summary>
             private void Raise(Wlan.WlanNotificationSource source, int code, string profileName)
             {
-                lock (_notifying)
-                {
-                    WlanConnectionNotification?.Invoke(
-                        new Wlan.WlanNotificationData { notificationSource = source, notificationCode = code, interfaceGuid = InterfaceGuid },
-                        new Wlan.WlanConnectionNotificationData { wlanConnectionMode = Wlan.WlanConnectionMode.Profile, profileName = profileName });
-                }
+                WlanConnectionNotification?.Invoke(
+                    new Wlan.WlanNotificationData { notificationSource = source, notificationCode = code, interfaceGuid = InterfaceGuid },
+                    new Wlan.WlanConnectionNotificationData { wlanConnectionMode = Wlan.WlanConnectionMode.Profile, profileName = profileName });
             }
 
             /// <summary>
