@@ -231,7 +231,8 @@ namespace NativeWifi
         public class WlanInterface
         {
             /// <summary>
-            /// Time between a Connect call and its first notification.
+            /// Time between a Connect call and its first notification, and the time the radio takes
+            /// after ConnectionStart to authenticate and associate.
             /// </summary>
             private const int ConnectDelay = 300;
             private const int ErrorNotFound = 1168;
@@ -412,6 +413,7 @@ namespace NativeWifi
                 {
                     Thread.Sleep(ConnectDelay);
                     Raise(Wlan.WlanNotificationSource.ACM, (int)Wlan.WlanNotificationCodeAcm.ConnectionStart, target.Name);
+                    Thread.Sleep(ConnectDelay);
                     AccessPoint ap = Air.AccessPoints.FirstOrDefault(a => a.SSID == target.SSID && (hidden || !a.Hidden) && Accepts(a, target));
                     lock (_sync)
                     {
