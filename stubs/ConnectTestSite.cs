@@ -5,6 +5,7 @@
 // proxied request's absolute URL only under a wildcard prefix, which listens on every address, so
 // this is a plain TCP listener.)
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -44,6 +45,11 @@ namespace Stubs
         /// </summary>
         public string LastCredentials { get; private set; }
 
+        /// <summary>
+        /// The address that each request came from, in order.
+        /// </summary>
+        public readonly ConcurrentQueue<IPAddress> Clients = new ConcurrentQueue<IPAddress>();
+
         public WebProxy Proxy
         {
             get { return new WebProxy(IPAddress.Loopback.ToString(), Port); }
@@ -63,6 +69,7 @@ namespace Stubs
             using (client)
             using (NetworkStream stream = client.GetStream())
             {
+                Clients.Enqueue(((IPEndPoint)client.Client.RemoteEndPoint).Address);
                 StreamReader reader = new StreamReader(stream, Encoding.ASCII);
                 const string basic = "Proxy-Authorization: Basic ";
                 string credentials = null;

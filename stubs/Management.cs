@@ -11,7 +11,11 @@ using System.Net.Sockets;
 
 namespace System.Management
 {
-    public class ManagementBaseObject
+    /// <summary>
+    /// WMI's classes, objects and collections hold COM objects; the stand-in's hold none, so
+    /// Dispose has nothing to release.
+    /// </summary>
+    public class ManagementBaseObject : IDisposable
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -19,6 +23,10 @@ namespace System.Management
         {
             get { return _properties[propertyName]; }
             set { _properties[propertyName] = value; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -56,11 +64,14 @@ namespace System.Management
     {
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string _className;
 
@@ -74,6 +85,10 @@ namespace System.Management
             ManagementObjectCollection instances = new ManagementObjectCollection();
             instances.AddRange(Repository.Instances(_className));
             return instances;
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -104,7 +119,13 @@ namespace System.Management
         {
             lock (_sync)
             {
-                return Objects.Where(o => o.ClassName == className).ToList();
+                List<ManagementObject> instances = Objects.Where(o => o.ClassName == className).ToList();
+                // An enabled adapter's connection status is its interface's, as it is now.
+                foreach (ManagementObject adapter in instances.Where(o => o.ClassName == "Win32_NetworkAdapter" && (bool)o["NetEnabled"]))
+                {
+                    adapter["NetConnectionStatus"] = ConnectionStatus(adapter.Interface);
+                }
+                return instances;
             }
         }
 
@@ -168,7 +189,7 @@ namespace System.Management
                         return Done;
                     case "Enable":
                         target["NetEnabled"] = true;
-                        target["NetConnectionStatus"] = target.Interface.OperationalStatus == OperationalStatus.Up ? Connected : MediaDisconnected;
+                        target["NetConnectionStatus"] = ConnectionStatus(target.Interface);
                         return Done;
                     case "Disable":
                         target["NetEnabled"] = false;
@@ -229,9 +250,10 @@ namespace System.Management
             adapter["GUID"] = ni.Id;
             adapter["Description"] = ni.Description;
             adapter["PNPDeviceID"] = pnpDeviceId;
-            adapter["AdapterTypeId"] = (ushort)(ni.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? 9 : 0);
+            // Windows reports Wi-Fi adapters as Ethernet 802.3 (0) as well.
+            adapter["AdapterTypeId"] = (ushort)0;
             adapter["NetEnabled"] = true;
-            adapter["NetConnectionStatus"] = ni.OperationalStatus == OperationalStatus.Up ? Connected : MediaDisconnected;
+            adapter["NetConnectionStatus"] = ConnectionStatus(ni);
             _objects.Add(adapter);
 
             if (pnpDeviceId == null || driver == null)
@@ -256,6 +278,11 @@ namespace System.Management
             link["Antecedent"] = entity.Path;
             link["Dependent"] = systemDriver.Path;
             _objects.Add(link);
+        }
+
+        private static ushort ConnectionStatus(NetworkInterface ni)
+        {
+            return ni.OperationalStatus == OperationalStatus.Up ? Connected : MediaDisconnected;
         }
 
         private static void SetAddresses(ManagementObject configuration, IPInterfaceProperties properties)

@@ -25,7 +25,7 @@ namespace System.ServiceProcess
         }
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private const int PollInterval = 250;
 
@@ -78,6 +78,13 @@ namespace System.ServiceProcess
                 }
                 Thread.Sleep(PollInterval);
             }
+        }
+
+        /// <summary>
+        /// The table holds no handle, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         private void SetStatus(ServiceControllerStatus status)

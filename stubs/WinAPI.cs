@@ -14,6 +14,7 @@ namespace NativeWrapper
     public static class WinAPI
     {
         private const byte EchoRequest = 8, EchoReply = 0, DestinationUnreachable = 3, TimeExceeded = 11;
+        private const int BufferTooSmall = 11001; // IP_BUF_TOO_SMALL
 
         private static int _sequence;
 
@@ -52,6 +53,17 @@ namespace NativeWrapper
             IntPtr replyBuffer, int replySize, int timeout)
         {
             Reply reply = new Reply { Status = (int)IPStatus.TimedOut };
+            // The buffer must hold a reply, the data, 8 more bytes for an ICMP error message and an
+            // IO_STATUS_BLOCK (two pointers); a smaller one gets no echo.
+            if (replySize < Marshal.SizeOf(typeof(Reply)) + requestSize + 8 + 2 * IntPtr.Size)
+            {
+                reply.Status = BufferTooSmall;
+                if (replySize >= Marshal.SizeOf(typeof(Reply)))
+                {
+                    Marshal.StructureToPtr(reply, replyBuffer, false);
+                }
+                return 0;
+            }
             ushort id = (ushort)Process.GetCurrentProcess().Id, sequence = (ushort)Interlocked.Increment(ref _sequence);
             using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp))
             {

@@ -52,6 +52,12 @@ namespace BrinoZo
                 ServicePointManager.DefaultConnectionLimit = 200;
                 request = (HttpWebRequest)WebRequest.Create(host);
                 request.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SV1; .NET CLR 2.0.50727)";
+                // The service point, and so its bind delegate, is shared by every request to the
+                // same host, so each request sets the delegate, and a request without a source
+                // clears it. Connections are grouped by source address, so none is reused from
+                // another source.
+                request.ConnectionGroupName = src?.ToString();
+                request.ServicePoint.BindIPEndPointDelegate = null;
                 if(src!=null)
                 {
                     // The bind delegate makes the request leave from the given local address on
@@ -134,6 +140,11 @@ namespace BrinoZo
             {
                 // Any other failure leaves the state UNKNOWN and returns false.
                 Utils.Log.Debug("Exception raises up when get IP address:" + ez.Message);
+            }
+            finally
+            {
+                // The response, also one taken from an error, holds its connection until closed.
+                response?.Close();
             }
             return status;
         }

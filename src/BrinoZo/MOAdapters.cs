@@ -229,9 +229,8 @@ namespace BrinoZo
             try
             {
                 string runlevelkey = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
-                // Opened with write access even just to read, so without the needed rights this
-                // throws and an empty string is returned.
-                using (var rlkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(runlevelkey, true))
+                // Opened for reading only, so a process without write rights still reads it.
+                using (var rlkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(runlevelkey, false))
                 {
                     if (rlkey != null)
                     {

@@ -34,7 +34,7 @@ namespace BrinoZo
         {
             bool retValue = false;
 
-            ServiceController NTService = new ServiceController(NTSRVName);
+            using (ServiceController NTService = new ServiceController(NTSRVName))
             try
             {
                // Only the Running state counts as available. Any failure to query the service,
@@ -57,7 +57,7 @@ namespace BrinoZo
         public static bool waitForNTService(int timeout = 200000000)
         {
             bool retValue = false;
-            ServiceController NTService = new ServiceController(NTSRVName);
+            using (ServiceController NTService = new ServiceController(NTSRVName))
             try
             {
                 // WaitForStatus throws when the timeout expires. That is caught below, so a
@@ -264,9 +264,10 @@ namespace BrinoZo
                 return;
             }
             ManagementBaseObject newDNS = null;
-            ManagementClass objMC = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            ManagementObjectCollection objMOC = objMC.GetInstances();
+            using (ManagementClass objMC = new ManagementClass("Win32_NetworkAdapterConfiguration"))
+            using (ManagementObjectCollection objMOC = objMC.GetInstances())
             foreach (ManagementObject objMO in objMOC)
+            using (objMO)
             {
                 string newMac = (string)objMO["MACAddress"];
                 // The MAC is compared case-insensitively against the WMI MACAddress string, so
@@ -447,11 +448,13 @@ namespace BrinoZo
         public static bool isWiredConnected(string guid = null)
         {
             // An interface counts as connected only when AdapterTypeId is 0, NetEnabled is true
-            // and NetConnectionStatus is 2. A null or blank guid matches any adapter, so the
-            // answer is true if any adapter qualifies.
+            // and NetConnectionStatus is 2. Wi-Fi adapters report AdapterTypeId 0 too, so a null
+            // or blank guid matches any adapter of a wired interface, and the answer is true if
+            // any of them qualifies.
+            var wiredIds = NetworkInterface.GetAllNetworkInterfaces().Where(o => NTHelper.GetDeviceType(o.NetworkInterfaceType) == NICType.WIRED).Select(o => o.Id).ToList();
             foreach(var wiredConnection in ROOT.CIMV2.Win32.NetworkAdapter.GetInstances())
             {
-                if (string.IsNullOrWhiteSpace(guid) || (wiredConnection.GUID == guid ))
+                if ((string.IsNullOrWhiteSpace(guid) && wiredIds.Contains(wiredConnection.GUID)) || (wiredConnection.GUID == guid ))
                 {
                     if ((wiredConnection.AdapterTypeId == 0) && (wiredConnection.NetEnabled == true) && (wiredConnection.NetConnectionStatus == 2))
                     {
@@ -543,7 +546,8 @@ namespace BrinoZo
                 IPInterfaceProperties prop = nw_iface.GetIPProperties();
                 IPv4InterfaceProperties ipv4Prop = prop.GetIPv4Properties();
                 List<uint> dnsSrv = new List<uint>();
-                foreach (var dNs in prop.DnsAddresses)
+                // Only IPv4 servers fit the packed form; IPv6 servers are skipped.
+                foreach (var dNs in prop.DnsAddresses.Where(o => o.AddressFamily == AddressFamily.InterNetwork))
                 {
                     dnsSrv.Add((uint)BitConverter.ToInt32(dNs.GetAddressBytes(), 0));
                 }
@@ -576,9 +580,9 @@ namespace BrinoZo
                 }
                 addrByte.CopyTo(macByte, 0);
                 macAddr = BitConverter.ToUInt64(macByte, 0);
-                // Only the last gateway listed is kept, and it is packed like the IP. An interface
-                // with no gateway leaves it at 0.
-                foreach (GatewayIPAddressInformation gate in prop.GatewayAddresses)
+                // Only the last IPv4 gateway listed is kept, and it is packed like the IP. An
+                // interface with no IPv4 gateway leaves it at 0.
+                foreach (GatewayIPAddressInformation gate in prop.GatewayAddresses.Where(o => o.Address.AddressFamily == AddressFamily.InterNetwork))
                 {
                     gateway = (uint)BitConverter.ToInt32(gate.Address.GetAddressBytes(), 0);
                 }

@@ -28,6 +28,7 @@ namespace BrinoZo
             Security = security;
             Encryption = encry;
             Password = pwd;
+            AutoSave = autoSave;
             FailedAutoConnect = failedAutoConnect;
             DisplayPassword = false;
             IsHidden = isHidden;
@@ -283,8 +284,13 @@ namespace BrinoZo
             }
             
             // Equality is by SSID only, so two entries with the same SSID but different security
-            // or password are equal. GetHashCode is not overridden to match.
+            // or password are equal. GetHashCode is by SSID to match.
             return String.Equals(other.SSID, SSID);
+        }
+
+        public override int GetHashCode()
+        {
+            return SSID?.GetHashCode() ?? 0;
         }
 
         public WifiSettingCheckingResultCode CheckSettings()

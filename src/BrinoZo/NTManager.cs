@@ -458,9 +458,9 @@ namespace BrinoZo
         /// <returns></returns>
         public List<WifiAccessPoint> GetAllAccessPoints(bool withStatus = false)
         {
-            // The field is replaced before the scan, so AvailableAPs reads an empty or partly
-            // filled list while this method runs on another thread.
-            _availableAPs = new List<WifiAccessPoint>();
+            // The scan fills a list of its own that replaces the field at the end, so AvailableAPs
+            // reads the previous scan while this method runs on another thread.
+            List<WifiAccessPoint> availableAPs = new List<WifiAccessPoint>();
             try
             { 
                 // 对于发现的Inf查看一下是否设置过Wifi状态变化Callback
@@ -471,7 +471,7 @@ namespace BrinoZo
                     try
                     {
                         List<WifiAccessPoint> aplist = WirelessHelper.ExtractAccessPoint(iface.GetAvailableNetworkList(NativeWifi.Wlan.WlanGetAvailableNetworkFlags.IncludeAllAdhocProfiles));
-                        _availableAPs.AddRange(aplist);
+                        availableAPs.AddRange(aplist);
                     }
                     catch (Exception)
                     {
@@ -486,7 +486,7 @@ namespace BrinoZo
 
             // Distinct relies on how WifiAccessPoint defines equality to merge APs that more than
             // one interface sees.
-            _availableAPs = _availableAPs.Distinct().ToList();
+            _availableAPs = availableAPs.Distinct().ToList();
             // update the status for each ap
             if(withStatus) ConnectivityCheck.Instance.UpdateStatusInAPList();
 
@@ -597,16 +597,17 @@ namespace BrinoZo
             {
                 // Double-checked locking: the outer test avoids taking the lock on every access,
                 // and the inner test stops two threads that both saw null from each building an
-                // instance. EnsureWlanClient runs inside the lock, so the first caller of Instance
-                // may block until the network service is available.
+                // instance. EnsureWlanClient runs inside the lock before the instance is published,
+                // so the first callers of Instance may block until the network service is available.
                 if (_instance == null)
                 {
                     lock (_instanceLock)
                     {
                         if (_instance == null)
                         {
-                            _instance = new NTManager();
-                            _instance.EnsureWlanClient();
+                            NTManager manager = new NTManager();
+                            manager.EnsureWlanClient();
+                            _instance = manager;
                         }
                     }
                 }
@@ -738,6 +739,10 @@ namespace BrinoZo
         // Auto config NT Api
         public void LoadNTConfig(List<IPV4ConfigurationMapper> ipv4Config, List<WifiNetworkMapper> wifiConfig)
         {
+            // A new run starts unaborted, whatever ended the one before.
+            lock (_sync) {
+                _isStopNTConfigConnect = false;
+            }
             try
             {
                 // NOTE: function returns as soon as it starts a task - let the task start everything in parallel
@@ -754,7 +759,13 @@ namespace BrinoZo
                     {
                         Utils.Log.Info("Wifi network configuration is available.");
                     }
-                });
+                }).ContinueWith(tsk =>
+                {
+                    // A failed run is logged and counts as finished, so callers waiting on
+                    // IsLoadWifiConfigCompleted are released.
+                    Utils.Log.Error("NTModel Get Mailbox Network Configs Error: " + tsk.Exception.InnerException.Message);
+                    _isLoadWifiConfigCompleted = true;
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -1092,8 +1103,7 @@ namespace BrinoZo
 
         internal void AbortAutoNTConfig()
         {
-            // The flag is never reset, so once auto-connect is aborted, later LoadNTConfig runs on
-            // this instance abort too.
+            // The flag stays set until the next LoadNTConfig starts a new run.
             lock (_sync) {
                 _isStopNTConfigConnect = true;
             }
@@ -1149,9 +1159,8 @@ namespace BrinoZo
             List<string> failedConnAPs = null;
             lock (_failedConnAPSync)
             {
-                // This returns the live list rather than a copy. The lock covers only reading the
-                // reference, so callers that iterate it can race with AddFailedConnAP.
-                failedConnAPs = _failedConnAPs;
+                // A copy is returned, so callers can iterate it while AddFailedConnAP runs.
+                failedConnAPs = new List<string>(_failedConnAPs);
             }
             return failedConnAPs;
         }

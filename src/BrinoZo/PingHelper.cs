@@ -29,9 +29,10 @@ namespace BrinoZo
                 Ttl = po == null ? (byte)255 : (byte)po.Ttl,
                 Flags = po == null ? (byte)0 : (po.DontFragment ? (byte)0x02 : (byte)0x0)
             };
-            // The reply buffer holds one reply structure followed by the echoed data, so it must
-            // be at least that struct size plus the payload.
-            int replySize = ReplyMarshalLength + buffer.Length;
+            // The reply buffer holds one reply structure followed by the echoed data, and the native
+            // call wants room for 8 more bytes (an ICMP error message) and an IO_STATUS_BLOCK (two
+            // pointers) besides.
+            int replySize = ReplyMarshalLength + buffer.Length + 8 + 2 * IntPtr.Size;
             IntPtr ReplyBuffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(replySize);
             try
             {

@@ -17,9 +17,8 @@ namespace BrinoZo
     internal class WirelessHelper
     {
         /// <summary>
-        /// Readers take the reference without the lock; writers add and remove under
-        /// _hiddenAPUpdateLock. The list is mutated in place, so a reader can still enumerate while
-        /// a writer changes it.
+        /// The list is mutated in place, so readers search it and writers add and remove under
+        /// _hiddenAPUpdateLock.
         /// </summary>
         internal static volatile List<WifiAccessPoint> _hiddenAPCache = new List<WifiAccessPoint>();
         private static object _hiddenAPUpdateLock = new object(); 
@@ -42,7 +41,10 @@ namespace BrinoZo
                 return null;
             }
 
-            return hiddenCache.FirstOrDefault(e => string.Equals(e.SSID, ssid));
+            lock (_hiddenAPUpdateLock)
+            {
+                return hiddenCache.FirstOrDefault(e => string.Equals(e.SSID, ssid));
+            }
         }
 
         /// <summary>

@@ -63,8 +63,8 @@ namespace NetworkSvc.Tests
     }
 
     /// <summary>
-    /// A user's connect or any joined network aborts auto-configuration for the whole process, so
-    /// this runs before every other test.
+    /// Auto-configuration takes a wireless connection that was reported before it started as its
+    /// own, so this runs before any other test joins a network.
     /// </summary>
     [Collection(Host.BeforeAbort)]
     public class AutoConfigurationAbortTests

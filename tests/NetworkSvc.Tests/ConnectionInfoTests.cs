@@ -45,6 +45,8 @@ namespace NetworkSvc.Tests
             {
                 Assert.False(NTFacility.isWiredConnected(Host.Ethernet.Id));
                 Assert.False(NTFacility.GetWiredConnectionInfo().Connected);
+                Host.Join("Wireless2");
+                Assert.False(NTFacility.isWiredConnected());
             }
             finally
             {

@@ -24,8 +24,8 @@ namespace NetworkSvc.Tests
     /// default proxy pointed at it, and the Tcpip Parameters key that every Windows host has.
     /// NTManager, ConnectivityCheck and ProxyHub are process-wide, so the tests run one at a time,
     /// nearly all in one collection. What the process can see only once runs in a collection of its
-    /// own, in the order of their names: the manager's start, the test of the abort (a user's connect
-    /// or any joined network aborts auto-configuration for good), and last its Dispose.
+    /// own, in the order of their names: the manager's start, the test of the abort (before any
+    /// network is joined), and last its Dispose.
     /// </summary>
     public class Host
     {

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
 using BrinoZo;
 using ServiceOS.NetworkSvc;
 using Stubs;
@@ -34,6 +36,15 @@ namespace NetworkSvc.Tests
                 Host.Site.Page = ConnectTestSite.SiteText;
                 Host.Site.AskForCredentials = false;
             }
+        }
+
+        [Fact]
+        public void ARequestLeavesFromTheAddressItNamesAndALaterOneWithoutFromTheDefault()
+        {
+            Assert.True(NTFacility.canAccessInternet(IPAddress.Parse("127.0.0.2")));
+            int before = Host.Site.Clients.Count(a => a.Equals(IPAddress.Loopback));
+            Assert.True(NTFacility.canAccessInternet());
+            Assert.True(Host.Site.Clients.Count(a => a.Equals(IPAddress.Loopback)) > before);
         }
     }
 }

@@ -75,8 +75,27 @@ namespace NetworkSvc.Tests
                 WebRequest.DefaultWebProxy = Host.DefaultProxy;
             }
             Assert.Same(Host.DefaultProxy, hub.GetNetDefaultProxy());
-            Uri site = new Uri("http://www.msftconnecttest.com/connecttest.txt");
-            Assert.Equal(site, ((WebProxy)hub.GetSystemProxyByRequest(site)).Address);
+        }
+
+        [Fact]
+        public void TheSystemProxyIsGivenForARequestThatGoesThroughIt()
+        {
+            // Mono takes the system proxy from the environment.
+            string[] names = { "http_proxy", "HTTP_PROXY" };
+            string[] before = names.Select(Environment.GetEnvironmentVariable).ToArray();
+            Uri site = new Uri(Stubs.ConnectTestSite.SiteUrl), proxy = new Uri($"http://127.0.0.1:{Host.Site.Port}/");
+            try
+            {
+                Array.ForEach(names, name => Environment.SetEnvironmentVariable(name, null));
+                Assert.Null(ProxyHub.Instance.GetSystemProxyByRequest(site));
+                Environment.SetEnvironmentVariable("http_proxy", proxy.ToString());
+                Assert.Equal(proxy, ((WebProxy)ProxyHub.Instance.GetSystemProxyByRequest(site)).Address);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(names[0], before[0]);
+                Environment.SetEnvironmentVariable(names[1], before[1]);
+            }
         }
 
         [Fact]

@@ -59,9 +59,10 @@ namespace NetworkSvc.Tests
             Assert.True(ap.WrongPassword);
             Assert.Equal(ConnectionResultCode.FAILED, ap.ConnectionResult);
 
-            WifiAccessPoint wep = new WifiAccessPoint("Wep5", "Wep5", 50, WifiSecurity.WEP, WifiEncryption.WEP, "123456");
+            WifiAccessPoint wep = new WifiAccessPoint("Wep5", "Wep5", 50, WifiSecurity.WEP, WifiEncryption.WEP, "123456", autoSave: true);
             Assert.False(wep.Connect());
             Assert.True(wep.WrongPassword);
+            Assert.True(wep.AutoSave);
         }
 
         [Fact]

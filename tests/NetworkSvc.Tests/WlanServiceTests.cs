@@ -15,11 +15,13 @@ namespace NetworkSvc.Tests
             ServiceController service = new ServiceController("wlansvc");
             service.Stop();
             Task.Delay(1000).ContinueWith(_ => service.Start());
+            Task<int> second = Task.Delay(300).ContinueWith(_ => NTManager.Instance.GetWirelessDevices().Result.Count);
             Stopwatch watch = Stopwatch.StartNew();
             NTManager manager = NTManager.Instance;
             Assert.True(watch.ElapsedMilliseconds >= 900, "the manager was made before this test");
             Assert.True(NTFacility.isNTServcieAvailable());
             Assert.Single(manager.GetWirelessDevices().Result);
+            Assert.Equal(1, second.Result);
         }
 
         [Fact]

@@ -58,16 +58,17 @@ namespace BrinoZo.Proxy
 		}
 	
 		/// <summary>
-		/// Returns a proxy only when the system proxy for the URI is the URI itself. GetProxy
-		/// returns the URI unchanged when it bypasses the proxy, so this is the direct-access case.
+		/// Returns the system proxy for the URI, or null when the URI bypasses it: GetProxy returns
+		/// the URI unchanged in that direct-access case.
 		/// </summary>
 		public IWebProxy GetSystemProxyByRequest(Uri uri)
 		{			
-			using (WindowsIdentity.GetCurrent().Impersonate())
+			using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+			using (identity.Impersonate())
 			{
 				Uri proxyUri = WebRequest.GetSystemWebProxy().GetProxy(uri);
 
-				if (proxyUri != null && proxyUri.Equals(uri))
+				if (proxyUri != null && !proxyUri.Equals(uri))
 				{
 
 					return new WebProxy(proxyUri);
@@ -90,11 +91,10 @@ namespace BrinoZo.Proxy
                 return null;
             }
 
-            // ContainsKey and the indexer are separate calls. A concurrent Clear between them
-            // would throw KeyNotFoundException.
-            if (_configCache.ContainsKey(ssid))
+            // One lookup, so a concurrent Clear can't come between a check and a read.
+            if (_configCache.TryGetValue(ssid, out ProxyConfig config))
             {
-                return _configCache[ssid];
+                return config;
             }
             return null;
         }
@@ -121,9 +121,9 @@ namespace BrinoZo.Proxy
             // The wiring info is refreshed first. The result is ignored here; the wired entry is
             // looked up under the empty-string key.
             NTFacility.GetWiredConnectionInfo();
-            if (_proxyCache.ContainsKey(string.Empty))
+            if (_proxyCache.TryGetValue(string.Empty, out IWebProxy proxy))
             {
-                return _proxyCache[string.Empty];
+                return proxy;
             }
             return null;
 		}
@@ -131,9 +131,9 @@ namespace BrinoZo.Proxy
         public ProxyConfig GetWiredProxyConfig()
         {
             NTFacility.GetWiredConnectionInfo();
-            if (_configCache.ContainsKey(string.Empty))
+            if (_configCache.TryGetValue(string.Empty, out ProxyConfig config))
             {
-                return _configCache[string.Empty];
+                return config;
             }
             return null;
         }
@@ -198,7 +198,7 @@ namespace BrinoZo.Proxy
         }
 		/// <summary>
 		/// A non-numeric port falls back to the server string alone. If construction throws, the
-		/// error is logged and null is returned, so a null proxy can end up cached.
+		/// error is logged and null is returned, which UpdateProxyCache does not cache.
 		/// </summary>
 		private WebProxy GenerateProxy(ProxyConfig proxyCfg)
 		{
@@ -305,7 +305,13 @@ namespace BrinoZo.Proxy
                     _configCache[id] = proxyCfg;
                     if (proxyCfg.UseManualProxy)
                     {
-                        _proxyCache[id] = GenerateProxy(proxyCfg);
+                        // A proxy that can't be built gets no entry, so its connection falls back
+                        // to the framework proxy rather than to none.
+                        WebProxy proxy = GenerateProxy(proxyCfg);
+                        if (proxy != null)
+                        {
+                            _proxyCache[id] = proxy;
+                        }
                     }
                     else
                     {
