@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -104,6 +105,10 @@ namespace NetworkSvc.Tests
                 Assert.Equal(new[] { "10.3.0.7" }, after.IPAddress);
                 Assert.Equal(new[] { "10.3.0.1" }, after.DefaultIPGateway);
                 Assert.Equal(new[] { "10.3.0.53" }, after.DNSServerSearchOrder);
+
+                Assert.Throws<AggregateException>(() => device.Configure(IPAddress.Parse("10.3.0.8"), IPAddress.Parse("255.0.255.0"), IPAddress.Parse("10.3.0.1"),
+                    new[] { IPAddress.Parse("10.3.0.53") }).Wait());
+                Assert.Throws<AggregateException>(() => device.Configure(IPAddress.Parse("10.3.0.9"), IPAddress.Parse("255.255.255.0"), IPAddress.Parse("10.3.0.1"), null).Wait());
             }
             finally
             {
@@ -119,6 +124,10 @@ namespace NetworkSvc.Tests
             Assert.False(NetworkAdapter.GetInstances().Single(a => a.GUID == device.Interface.Id).NetEnabled);
             device.EnableNIC(true).Wait();
             Assert.True(NetworkAdapter.GetInstances().Single(a => a.GUID == device.Interface.Id).NetEnabled);
+
+            // Here a wired adapter's id is its name, which no WMI adapter's GUID can match.
+            NICDevice wired = NTManager.Instance.GetWiredDevices().Result.First(d => d.Interface.Id == Host.Ethernet.Id);
+            Assert.Throws<AggregateException>(() => wired.EnableNIC(false).Wait());
         }
 
         [Fact]
@@ -131,7 +140,8 @@ namespace NetworkSvc.Tests
             Assert.True(File.Exists(driver.Path));
 
             DriverInformation none = NTManager.Instance.GetWirelessDevices().Result.Single().GetDriverInfo().Result;
-            Assert.Null(none.Name);
+            Assert.Equal(string.Empty, none.Name);
+            Assert.Null(none.Version);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace ServiceOS.NetworkSvc
 {
     internal class ConnectivityCheck
     {
-        private ConcurrentDictionary<NICType, Dictionary<string, ConnectionStatus>> _deviceConnectionStates = new ConcurrentDictionary<NICType, Dictionary<string, ConnectionStatus>>();
+        private ConcurrentDictionary<NICType, ConcurrentDictionary<string, ConnectionStatus>> _deviceConnectionStates = new ConcurrentDictionary<NICType, ConcurrentDictionary<string, ConnectionStatus>>();
         private ConcurrentDictionary<string, List<WifiNotificationData>> _notifyDataCache = new ConcurrentDictionary<string, List<WifiNotificationData>>();
         private ConcurrentDictionary<string, ConnectivityState> _apConnectionStates = new ConcurrentDictionary<string, ConnectivityState>();
         private static object _lock = new object();
@@ -34,11 +34,11 @@ namespace ServiceOS.NetworkSvc
         private volatile bool _isWiredInternetChecking = false;
         private volatile bool _isWirelessInternetChecking = false;
 
-        internal ConcurrentDictionary<NICType, Dictionary<string, ConnectionStatus>> DeviceConnectionStates => _deviceConnectionStates;
+        internal ConcurrentDictionary<NICType, ConcurrentDictionary<string, ConnectionStatus>> DeviceConnectionStates => _deviceConnectionStates;
         internal ConcurrentDictionary<string, ConnectivityState> APConnectionStates => _apConnectionStates;
 
         /// <summary>
-        /// Double-checked lock: Init runs inside the lock before the instance is returned, so the
+        /// Double-checked lock: Init runs inside the lock before the instance is published, so the
         /// state dictionaries exist before any caller uses them. Init starts the first checks and
         /// the timers.
         /// </summary>
@@ -52,8 +52,9 @@ namespace ServiceOS.NetworkSvc
                     {
                         if (_instance == null)
                         {
-                            _instance = new ConnectivityCheck();
-                            _instance.Init();
+                            ConnectivityCheck instance = new ConnectivityCheck();
+                            instance.Init();
+                            _instance = instance;
                         }
                     }
                 }
@@ -273,7 +274,7 @@ namespace ServiceOS.NetworkSvc
             {
                 string ssidName = Log.ObfuscateAPname(data.SSID);
                 Log.Info($"NOTIFY:Network_State:{data.ConnectionType}:{data.StatusType}:{data.ConnectionStatus}:{ssidName ?? "NA"}");
-                NTStatusEvent(data);
+                NTStatusEvent?.Invoke(data);
             }
             
             // Re-checking only when the aggregate changed keeps internet results, which call back
@@ -503,7 +504,7 @@ namespace ServiceOS.NetworkSvc
             {
                 if (!_deviceConnectionStates[data.ConnectionType].ContainsKey(data.InterfaceGuid))
                 {
-                    _deviceConnectionStates[data.ConnectionType].Add(data.InterfaceGuid, new ConnectionStatus());
+                    _deviceConnectionStates[data.ConnectionType].TryAdd(data.InterfaceGuid, new ConnectionStatus());
                 }
                 switch (data.StatusType)
                 {
@@ -567,9 +568,10 @@ namespace ServiceOS.NetworkSvc
         {
             bool result = false;
             guid = NTHelper.NormalizeGuidString(guid);
-            lastData = _notifyDataCache.ContainsKey(guid) ? _notifyDataCache[guid]?.LastOrDefault() : null;
+            _notifyDataCache.TryGetValue(guid, out List<WifiNotificationData> cached);
+            lastData = cached?.LastOrDefault();
             //clear cache
-            _notifyDataCache[guid]?.Clear();
+            cached?.Clear();
             if (lastData == null ||
                 (lastData != null && lastData.SSID != null && ssid != null && string.Equals(lastData.SSID, ssid, StringComparison.OrdinalIgnoreCase) && lastData.EOF))
             {
@@ -663,8 +665,8 @@ namespace ServiceOS.NetworkSvc
         /// </summary>
         private void Init()
         {
-            _deviceConnectionStates[NICType.WIRED] = new Dictionary<string, ConnectionStatus>();
-            _deviceConnectionStates[NICType.WIRELESS] = new Dictionary<string, ConnectionStatus>();
+            _deviceConnectionStates[NICType.WIRED] = new ConcurrentDictionary<string, ConnectionStatus>();
+            _deviceConnectionStates[NICType.WIRELESS] = new ConcurrentDictionary<string, ConnectionStatus>();
             Wired.Init(NetworkAddressChangedEvent, NetworkAvailabilityChangedEvent);
             // The first checks run on a worker so that creating the instance does not wait on
             // network probes.
@@ -673,7 +675,7 @@ namespace ServiceOS.NetworkSvc
                 CheckLocalConnectivity(NotificationSource.Init);
                 CheckInternetConnectivity(NotificationSource.AutoConnect);
             });
-            _instance.InitNTObserverTimer();
+            InitNTObserverTimer();
         }
 
         private void InitNTObserverTimer()
@@ -753,7 +755,7 @@ namespace ServiceOS.NetworkSvc
                         con = ConnectivityState.PORTAL;
                     }
                     string wifi = NTManager.Instance.GetAssociatedAP(device.WirelessInterface, true);
-                    Dictionary<string, ConnectionStatus> states = _deviceConnectionStates[NICType.WIRELESS];
+                    ConcurrentDictionary<string, ConnectionStatus> states = _deviceConnectionStates[NICType.WIRELESS];
                     string guid = NTHelper.NormalizeGuidString(device.Interface.Id);
                     // A new interface, a changed result or any non-default InternetState from the
                     // probe all pass this gate, so a wireless adapter stuck behind a portal or
@@ -763,7 +765,11 @@ namespace ServiceOS.NetworkSvc
                     {
                         //we only need log error result when current status is not connected, in case of we can't get error when reconnecting sequence is to remove profile, delete profile, connecting failed(portal) and disconnected(cable)
                         accessTestResults.ForEach(log => Log.Warning(log));
-                        states[guid].Internet = con;
+                        // A new adapter has no entry yet; EventCallback adds it.
+                        if (states.TryGetValue(guid, out ConnectionStatus status))
+                        {
+                            status.Internet = con;
+                        }
                         EventCallback(new StatusNotificationData(NICType.WIRELESS, NTStatusType.Internet, con, guid, NotificationSource.Timer, wifi));
                     }
                 }
@@ -796,12 +802,16 @@ namespace ServiceOS.NetworkSvc
                     {
                         con = ConnectivityState.PORTAL;
                     }
-                    Dictionary<string, ConnectionStatus> states = _deviceConnectionStates[NICType.WIRED];
+                    ConcurrentDictionary<string, ConnectionStatus> states = _deviceConnectionStates[NICType.WIRED];
                     string guid = NTHelper.NormalizeGuidString(nic.Interface.Id);
                     if (!states.ContainsKey(guid) || states[guid].Internet != con)
                     {
                         accessTestResults.ForEach(log => Log.Warning(log));
-                        states[guid].Internet = con;
+                        // A new adapter has no entry yet; EventCallback adds it.
+                        if (states.TryGetValue(guid, out ConnectionStatus status))
+                        {
+                            status.Internet = con;
+                        }
                         EventCallback(new StatusNotificationData(NICType.WIRED, NTStatusType.Internet, con, guid, NotificationSource.Timer, ""));
                     }
                 }
@@ -872,7 +882,7 @@ namespace ServiceOS.NetworkSvc
                     }
 
                     System.Net.NetworkInformation.NetworkInterface nic = interfaceo.NetworkInterface;
-                    Dictionary<string, ConnectionStatus> states = _deviceConnectionStates[NICType.WIRELESS];
+                    ConcurrentDictionary<string, ConnectionStatus> states = _deviceConnectionStates[NICType.WIRELESS];
                     string guid = NTHelper.NormalizeGuidString(nic.Id);
                     Log.Debug($"WirelessLocalCheck - ({interfaceo.InterfaceDescription} - current: {state} - cache: {(states == null || !states.ContainsKey(guid) ? string.Empty : states[guid].Local.ToString())})");
                     // Every interface with an SSID is reported on each run, changed or not; a
@@ -918,7 +928,7 @@ namespace ServiceOS.NetworkSvc
                     {
                         con = ConnectivityState.CONNECTED;
                     }
-                    Dictionary<string, ConnectionStatus> states = _deviceConnectionStates[NICType.WIRED];
+                    ConcurrentDictionary<string, ConnectionStatus> states = _deviceConnectionStates[NICType.WIRED];
                     string guid = NTHelper.NormalizeGuidString(netIface.Id);
                     // Wired local state is reported only when new or changed, but a connected
                     // adapter triggers the guarded internet check on every tick.
@@ -932,7 +942,7 @@ namespace ServiceOS.NetworkSvc
                         CheckWiredInternetConnectivity(NotificationSource.AutoConnect);
                     }
                 }
-                Dictionary<string, ConnectionStatus> eas = _deviceConnectionStates[NICType.WIRED];
+                ConcurrentDictionary<string, ConnectionStatus> eas = _deviceConnectionStates[NICType.WIRED];
                 //if wired connection cahce has extra one which disappear in new network device list, notify this networkdevice DISCONNECTED
                 foreach (string id in new List<string>(eas.Keys))
                 {
@@ -941,7 +951,7 @@ namespace ServiceOS.NetworkSvc
                     if (nics.Find(delegate (NICDevice x) { return (NTHelper.NormalizeGuidString(x.Interface.Id) == id); }) == null)
                     {
                         EventCallback(new StatusNotificationData(NICType.WIRED, NTStatusType.Local, ConnectivityState.DISCONNECTED, id, source, ""));
-                        eas.Remove(id);//remove corresponding device connection state
+                        eas.TryRemove(id, out _);//remove corresponding device connection state
                     }
                 }
             }

@@ -208,9 +208,9 @@ namespace ServiceOS.NetworkSvc
                             if (Object.Equals(wmiId, niId))
                             {
                                 var res = enable ? ni.Enable() : ni.Disable();
-                                // The translated result is discarded and errors only go to the
-                                // console, so callers cannot tell whether the change worked.
-                                NTHelper.TranslateWMIToNetSvcStatus(res);
+                                // A result other than success, like any error below, fails the
+                                // task, so callers learn that the change did not work.
+                                EnsureSuccess(NTHelper.TranslateWMIToNetSvcStatus(res));
                             }
                         }
                     }
@@ -218,6 +218,7 @@ namespace ServiceOS.NetworkSvc
                 catch (Exception e)
                 {
                     Console.WriteLine(e.ToString());
+                    throw;
                 }
             });
         }
@@ -231,18 +232,27 @@ namespace ServiceOS.NetworkSvc
             await Task.Run(() => {
                 try
                 {
-                    // The steps run in order and stop at the first exception: a null argument
-                    // stops every step that follows it, while earlier steps stay applied. Per-step
-                    // WMI statuses are ignored.
-                    NTHelper.SetIP(_interface, ip.ToString(), mask.ToString());
-                    NTHelper.SetGateway(_interface, gateway.ToString());
-                    NTHelper.SetDNS(_interface, string.Join(",", dnss.Select(x => x.ToString())));
+                    // The steps run in order and stop at the first exception or WMI status other
+                    // than success, which fails the task: a null argument stops every step that
+                    // follows it, while earlier steps stay applied.
+                    EnsureSuccess(NTHelper.SetIP(_interface, ip.ToString(), mask.ToString()));
+                    EnsureSuccess(NTHelper.SetGateway(_interface, gateway.ToString()));
+                    EnsureSuccess(NTHelper.SetDNS(_interface, string.Join(",", dnss.Select(x => x.ToString()))));
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine(e.ToString());
+                    throw;
                 }
             });
+        }
+
+        private static void EnsureSuccess(NICConfigStatus status)
+        {
+            if (status != NICConfigStatus.Successful)
+            {
+                throw new InvalidOperationException("The WMI step ended with status " + status);
+            }
         }
 
         /// <summary>

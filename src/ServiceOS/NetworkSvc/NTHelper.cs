@@ -248,9 +248,12 @@ namespace ServiceOS.NetworkSvc
             };
 
             // GetVersionInfo throws when the path is empty or the file is absent, so a card with
-            // no matched driver raises here rather than returning partial data.
-            var f = System.Diagnostics.FileVersionInfo.GetVersionInfo(di.Path);
-            di.Version = f.FileVersion;
+            // no matched driver keeps a null Version and returns the rest.
+            if (System.IO.File.Exists(di.Path))
+            {
+                var f = System.Diagnostics.FileVersionInfo.GetVersionInfo(di.Path);
+                di.Version = f.FileVersion;
+            }
 
             return di;
         }
