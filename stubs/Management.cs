@@ -123,7 +123,7 @@ namespace System.Management
                 // An enabled adapter's connection status is its interface's, as it is now.
                 foreach (ManagementObject adapter in instances.Where(o => o.ClassName == "Win32_NetworkAdapter" && (bool)o["NetEnabled"]))
                 {
-                    adapter["NetConnectionStatus"] = ConnectionStatus(adapter.Interface);
+                    adapter["NetConnectionStatus"] = adapter.Interface.OperationalStatus == OperationalStatus.Up ? Connected : MediaDisconnected;
                 }
                 return instances;
             }
@@ -189,7 +189,6 @@ namespace System.Management
                         return Done;
                     case "Enable":
                         target["NetEnabled"] = true;
-                        target["NetConnectionStatus"] = ConnectionStatus(target.Interface);
                         return Done;
                     case "Disable":
                         target["NetEnabled"] = false;
@@ -253,7 +252,6 @@ namespace System.Management
             // Windows reports Wi-Fi adapters as Ethernet 802.3 (0) as well.
             adapter["AdapterTypeId"] = (ushort)0;
             adapter["NetEnabled"] = true;
-            adapter["NetConnectionStatus"] = ConnectionStatus(ni);
             _objects.Add(adapter);
 
             if (pnpDeviceId == null || driver == null)
@@ -278,11 +276,6 @@ namespace System.Management
             link["Antecedent"] = entity.Path;
             link["Dependent"] = systemDriver.Path;
             _objects.Add(link);
-        }
-
-        private static ushort ConnectionStatus(NetworkInterface ni)
-        {
-            return ni.OperationalStatus == OperationalStatus.Up ? Connected : MediaDisconnected;
         }
 
         private static void SetAddresses(ManagementObject configuration, IPInterfaceProperties properties)

@@ -451,7 +451,7 @@ namespace BrinoZo
             // and NetConnectionStatus is 2. Wi-Fi adapters report AdapterTypeId 0 too, so a null
             // or blank guid matches any adapter of a wired interface, and the answer is true if
             // any of them qualifies.
-            var wiredIds = NetworkInterface.GetAllNetworkInterfaces().Where(o => NTHelper.GetDeviceType(o.NetworkInterfaceType) == NICType.WIRED).Select(o => o.Id).ToList();
+            var wiredIds = string.IsNullOrWhiteSpace(guid) ? NetworkInterface.GetAllNetworkInterfaces().Where(o => NTHelper.GetDeviceType(o.NetworkInterfaceType) == NICType.WIRED).Select(o => o.Id).ToList() : null;
             foreach(var wiredConnection in ROOT.CIMV2.Win32.NetworkAdapter.GetInstances())
             {
                 if ((string.IsNullOrWhiteSpace(guid) && wiredIds.Contains(wiredConnection.GUID)) || (wiredConnection.GUID == guid ))
