@@ -107,7 +107,7 @@ namespace BrinoZo
                 {
                     // A non-OK reply while the host name still resolves is treated as a portal. If
                     // the name does not resolve, the state stays UNKNOWN.
-                    if (HttpHelper.GetIPAddress(host))
+                    if (HttpHelper.CanResolve(host))
                     {
                         //connect to internet, but to cloud, internet is restricted 
                         internetState = InternetState.PORTAL;
@@ -129,7 +129,7 @@ namespace BrinoZo
                     }
                     else
                     {
-                        if (HttpHelper.GetIPAddress(host))
+                        if (HttpHelper.CanResolve(host))
                         {
                             internetState = InternetState.PORTAL;
                         }
@@ -154,7 +154,7 @@ namespace BrinoZo
         /// to at least one address. A string that is neither a valid IP nor a valid URI returns
         /// false.
         /// </summary>
-        public static bool GetIPAddress(string host)
+        public static bool CanResolve(string host)
         {
             bool status = false;
             IPAddress ip = null;
