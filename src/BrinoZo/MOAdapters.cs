@@ -228,17 +228,17 @@ namespace BrinoZo
             string hostname = string.Empty;
             try
             {
-                string runlevelkey = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
+                string tcpParameterPath = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
                 // Opened for reading only, so a process without write rights still reads it.
-                using (var rlkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(runlevelkey, false))
+                using (var tcpPara = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(tcpParameterPath, false))
                 {
-                    if (rlkey != null)
+                    if (tcpPara != null)
                     {
-                        hostname = (string)rlkey.GetValue("Hostname", string.Empty);
+                        hostname = (string)tcpPara.GetValue("Hostname", string.Empty);
                     }
                     else
                     {
-                        Utils.Log.Debug(string.Format("Wired.GetHostname(): {0} registry key not found.", runlevelkey));
+                        Utils.Log.Debug(string.Format("Wired.GetHostname(): {0} registry key not found.", tcpParameterPath));
                         hostname = string.Empty;
                     }
                 }
@@ -263,19 +263,19 @@ namespace BrinoZo
                     return retVal;
                 }
 
-                string runlevelkey = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
-                using (var rlkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(runlevelkey, true))
+                string tcpParameterPath = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
+                using (var tcpPara = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(tcpParameterPath, true))
                 {
-                    if (rlkey != null)
+                    if (tcpPara != null)
                     {
                         // Both Hostname and NV Hostname are written to the Tcpip parameters key.
-                        rlkey.SetValue("Hostname",hostname);
-                        rlkey.SetValue("NV Hostname",hostname);
+                        tcpPara.SetValue("Hostname",hostname);
+                        tcpPara.SetValue("NV Hostname",hostname);
                         retVal = true;
                     }
                     else
                     {
-                        Utils.Log.Debug(string.Format("Wired.SetHostname(): {0} registry key not found.", runlevelkey));
+                        Utils.Log.Debug(string.Format("Wired.SetHostname(): {0} registry key not found.", tcpParameterPath));
                         retVal = false;
                     }
                 }

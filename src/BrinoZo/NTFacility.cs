@@ -41,9 +41,9 @@ namespace BrinoZo
                // such as the service not being installed, is logged and reported as unavailable.
                retValue = NTService.Status.Equals(ServiceControllerStatus.Running);
             }
-            catch(Exception of)
+            catch(Exception ex)
             {
-                Utils.Log.Error("Exception when retrieving network service status: "+of.Message);
+                Utils.Log.Error("Exception when retrieving network service status: "+ex.Message);
             }
 
             return retValue;
@@ -67,9 +67,9 @@ namespace BrinoZo
                 // wait succeeded.
                 return isNTServcieAvailable();
             }
-            catch (Exception of)
+            catch (Exception ex)
             {
-                Utils.Log.Error("Exception when retrieving network service status: " + of.Message);
+                Utils.Log.Error("Exception when retrieving network service status: " + ex.Message);
             }
 
             return retValue;

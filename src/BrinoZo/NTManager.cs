@@ -1044,12 +1044,12 @@ namespace BrinoZo
             // For example, 20000 ms gives 20 checks, and 80000 ms gives 80. A timeout under 1000
             // ms gives 0 passes, so the method returns false without checking even once.
             int timeoutSec = timeout/1000;
-            int secQuarter = 0;
+            int elapsedSeconds = 0;
             Dictionary<string, ConnectivityState> wifiConnStates = new Dictionary<string, ConnectivityState>();
 
             // Each pass checks for success first and then for an abort, so a connection that came
             // up in the last second still counts as a success after an abort was requested.
-            while (secQuarter < timeoutSec)
+            while (elapsedSeconds < timeoutSec)
             {
                 if (IsWirelessNetworkAvailable())
                 {
@@ -1070,7 +1070,7 @@ namespace BrinoZo
                 // updates here.
                 wifiConnStates[ap.SSID] = ap.ConnectionStatus;                                
                 ConnectivityCheck.Instance.UpdateAPConnectionState(wifiConnStates, false);
-                ++secQuarter;
+                ++elapsedSeconds;
                 Thread.Sleep(1000);
             }
 

@@ -145,21 +145,21 @@ namespace BrinoZo
                 if (AP != null)
                 {
                     // remove the duplicate AP.
-                    WifiAccessPoint tempexistAP = apList.FirstOrDefault(p => p.SSID.Equals(AP.SSID));
+                    WifiAccessPoint existingAP = apList.FirstOrDefault(p => p.SSID.Equals(AP.SSID));
 
-                    //if existAP == null, we also need to consider cases that localizedSSID have not set. Because all AP that have been added into the list, are all valid.
-                    if (tempexistAP == null && !string.IsNullOrEmpty(AP.SSID))
+                    //if existingAP == null, we also need to consider cases that localizedSSID have not set. Because all AP that have been added into the list, are all valid.
+                    if (existingAP == null && !string.IsNullOrEmpty(AP.SSID))
                     {
                         // Only the first entry per SSID is kept, so later scan entries for the
                         // same SSID, such as other profiles, are dropped.
                         apList.Add(AP);
                     }
-                    else if (tempexistAP != null && string.IsNullOrEmpty(tempexistAP.Name) && !string.IsNullOrEmpty(AP.Name))
+                    else if (existingAP != null && string.IsNullOrEmpty(existingAP.Name) && !string.IsNullOrEmpty(AP.Name))
                     {
                         // An entry with a name replaces a nameless one for the same SSID. This
                         // keeps the profile-backed entry when the scan lists the network both with
                         // and without a profile.
-                        apList.Remove(tempexistAP);
+                        apList.Remove(existingAP);
                         apList.Add(AP);
                     }
                 }

@@ -403,13 +403,13 @@ namespace ServiceOS.NetworkSvc
                     return;
                 }
                 Dictionary<string, ConnectivityState> updatedSSIDs = new Dictionary<string, ConnectivityState>();
-                foreach (WlanInterface interfaceo in wlanInterfaces)
+                foreach (WlanInterface wlanIface in wlanInterfaces)
                 {
-                    ConnectivityState state = WirelessHelper.MappingState(interfaceo.InterfaceState);
+                    ConnectivityState state = WirelessHelper.MappingState(wlanIface.InterfaceState);
                     string ssid = string.Empty;
                     try
                     {
-                        ssid = WirelessHelper.ExtractSSID(interfaceo.CurrentConnection.wlanAssociationAttributes.dot11Ssid);
+                        ssid = WirelessHelper.ExtractSSID(wlanIface.CurrentConnection.wlanAssociationAttributes.dot11Ssid);
                         if (string.IsNullOrWhiteSpace(ssid))
                         {
                             continue;
@@ -418,7 +418,7 @@ namespace ServiceOS.NetworkSvc
                     }
                     catch (Exception e)
                     {
-                        Log.Error($"WirelessLocalCheck ({state} - {interfaceo.InterfaceGuid.ToString()}) Exception when getting ssid from interface: {e.ToString()}");
+                        Log.Error($"WirelessLocalCheck ({state} - {wlanIface.InterfaceGuid.ToString()}) Exception when getting ssid from interface: {e.ToString()}");
                     }
                 }
                 UpdateAPConnectionState(updatedSSIDs);
@@ -857,13 +857,13 @@ namespace ServiceOS.NetworkSvc
                     return;
                 }
                 Dictionary<string, ConnectivityState> updatedSSIDs = new Dictionary<string, ConnectivityState>();
-                foreach (WlanInterface interfaceo in wlanInterfaces)
+                foreach (WlanInterface wlanIface in wlanInterfaces)
                 {
-                    ConnectivityState state = WirelessHelper.MappingState(interfaceo.InterfaceState);
+                    ConnectivityState state = WirelessHelper.MappingState(wlanIface.InterfaceState);
                     string ssid = string.Empty;
                     try
                     {
-                        ssid = WirelessHelper.ExtractSSID(interfaceo.CurrentConnection.wlanAssociationAttributes.dot11Ssid);
+                        ssid = WirelessHelper.ExtractSSID(wlanIface.CurrentConnection.wlanAssociationAttributes.dot11Ssid);
                         // An interface with no SSID is skipped entirely and gets no local
                         // notification.
                         if (string.IsNullOrWhiteSpace(ssid))
@@ -878,13 +878,13 @@ namespace ServiceOS.NetworkSvc
                     }
                     catch (Exception e)
                     {
-                        Log.Error($"WirelessLocalCheck ({state} - {interfaceo.InterfaceGuid.ToString()}) Exception when getting ssid from interface: {e.ToString()}");
+                        Log.Error($"WirelessLocalCheck ({state} - {wlanIface.InterfaceGuid.ToString()}) Exception when getting ssid from interface: {e.ToString()}");
                     }
 
-                    System.Net.NetworkInformation.NetworkInterface nic = interfaceo.NetworkInterface;
+                    System.Net.NetworkInformation.NetworkInterface nic = wlanIface.NetworkInterface;
                     ConcurrentDictionary<string, ConnectionStatus> states = _deviceConnectionStates[NICType.WIRELESS];
                     string guid = NTHelper.NormalizeGuidString(nic.Id);
-                    Log.Debug($"WirelessLocalCheck - ({interfaceo.InterfaceDescription} - current: {state} - cache: {(states == null || !states.ContainsKey(guid) ? string.Empty : states[guid].Local.ToString())})");
+                    Log.Debug($"WirelessLocalCheck - ({wlanIface.InterfaceDescription} - current: {state} - cache: {(states == null || !states.ContainsKey(guid) ? string.Empty : states[guid].Local.ToString())})");
                     // Every interface with an SSID is reported on each run, changed or not; a
                     // connected one then starts the guarded wireless internet check.
                     EventCallback(new StatusNotificationData(NICType.WIRELESS, NTStatusType.Local, state, guid, source, ssid));
@@ -942,16 +942,16 @@ namespace ServiceOS.NetworkSvc
                         CheckWiredInternetConnectivity(NotificationSource.AutoConnect);
                     }
                 }
-                ConcurrentDictionary<string, ConnectionStatus> eas = _deviceConnectionStates[NICType.WIRED];
+                ConcurrentDictionary<string, ConnectionStatus> wiredStates = _deviceConnectionStates[NICType.WIRED];
                 //if wired connection cahce has extra one which disappear in new network device list, notify this networkdevice DISCONNECTED
-                foreach (string id in new List<string>(eas.Keys))
+                foreach (string id in new List<string>(wiredStates.Keys))
                 {
                     // Ids are normalized before comparing, since the cache keys were normalized
                     // when stored.
                     if (nics.Find(delegate (NICDevice x) { return (NTHelper.NormalizeGuidString(x.Interface.Id) == id); }) == null)
                     {
                         EventCallback(new StatusNotificationData(NICType.WIRED, NTStatusType.Local, ConnectivityState.DISCONNECTED, id, source, ""));
-                        eas.TryRemove(id, out _);//remove corresponding device connection state
+                        wiredStates.TryRemove(id, out _);//remove corresponding device connection state
                     }
                 }
             }

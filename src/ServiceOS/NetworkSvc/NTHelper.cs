@@ -270,13 +270,13 @@ namespace ServiceOS.NetworkSvc
 
             try
             {
-                var netCard = NetworkAdapter.GetInstances();
-                if (netCard == null)
+                var netCards = NetworkAdapter.GetInstances();
+                if (netCards == null)
                 {
                     return string.Empty;
                 }
 
-                foreach (var card in netCard)
+                foreach (var card in netCards)
                 {
                     if (card != null)
                     {
@@ -309,24 +309,24 @@ namespace ServiceOS.NetworkSvc
             }
             try
             {
-                var ens = SystemDriverPNPEntity.GetInstances();
-                if (ens == null)
+                var associations = SystemDriverPNPEntity.GetInstances();
+                if (associations == null)
                 {
                     return null;
                 }
 
-                foreach (var en in ens)
+                foreach (var association in associations)
                 {
-                    if(en != null)
+                    if(association != null)
                     {
-                        if(en.Antecedent != null && en.Dependent != null)
+                        if(association.Antecedent != null && association.Dependent != null)
                         {
                             // In each driver-to-device association, Antecedent is read as the PnP
                             // entity and Dependent as the driver.
-                            var pid = new PNPEntity(en.Antecedent).PNPDeviceID;
+                            var pid = new PNPEntity(association.Antecedent).PNPDeviceID;
                             if (string.Equals(pid, pnpID, StringComparison.CurrentCultureIgnoreCase))
                             {
-                                return new SystemDriver(en.Dependent);
+                                return new SystemDriver(association.Dependent);
                             }
                         }
                     }
