@@ -224,7 +224,7 @@ namespace BrinoZo
 
         public static string GetHostname()
         {
-            Utils.Log.Debug(string.Format("Wired.GetHostname()"));
+            Utils.Log.Debug("Wired.GetHostname()");
             string hostname = string.Empty;
             try
             {

@@ -390,8 +390,7 @@ namespace BrinoZo
                     var winException = ex as System.ComponentModel.Win32Exception;
                     if(winException != null)
                     {
-                        int? result = winException.NativeErrorCode;
-                        Utils.Log.Error(String.Format("Failed to set wifi profile due to WIN32 error: {0}", result ?? 0));
+                        Utils.Log.Error(String.Format("Failed to set wifi profile due to WIN32 error: {0}", winException.NativeErrorCode));
                     }
                     else
                     {
@@ -455,7 +454,7 @@ namespace BrinoZo
                         Encryption = WifiEncryption.AES;
                         // Passes isConfig as true while the saved wifi configuration is still
                         // loading, so that load is not aborted.
-                        return Connect(NTManager.Instance.IsLoadWifiConfigCompleted ? false : true);
+                        return Connect(!NTManager.Instance.IsLoadWifiConfigCompleted);
                     }
                     else
                     {
@@ -469,7 +468,7 @@ namespace BrinoZo
                     if(this.Encryption == WifiEncryption.AES)
                     {
                         Encryption = WifiEncryption.TKIP;
-                        return Connect(NTManager.Instance.IsLoadWifiConfigCompleted ? false : true);
+                        return Connect(!NTManager.Instance.IsLoadWifiConfigCompleted);
                     }
                     else
                     {

@@ -833,7 +833,7 @@ namespace BrinoZo
                         var psObject = Wired.SetDNSServer(dnsSet, index);
                         if (!psObject.Success)
                         {
-                            Utils.Log.Warning($"Failed to set wired DNS server.");
+                            Utils.Log.Warning("Failed to set wired DNS server.");
                             continue;
                         }
                     }
@@ -941,7 +941,7 @@ namespace BrinoZo
         {
             if (AP == null || AP.SSID == null)
             {
-                Utils.Log.Warning(string.Format($"{nameof(IsConnectWifiSuccessful)}, AP or SSID is empty!"));
+                Utils.Log.Warning($"{nameof(IsConnectWifiSuccessful)}, AP or SSID is empty!");
                 return false;
             }
 
@@ -1080,7 +1080,7 @@ namespace BrinoZo
         // Wired network
         private bool WaitForWiredConnect()
         {
-            string interfaceGuid = string.Empty;;
+            string interfaceGuid = string.Empty;
             if (IsWiredNetworkAvailable(out interfaceGuid))
             {
                 ConnectivityCheck.Instance.EventCallback(new ServiceOS.NetworkSvc.StatusNotificationData(ServiceOS.NetworkSvc.NICType.WIRED,

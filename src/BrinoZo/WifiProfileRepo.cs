@@ -16,7 +16,7 @@ namespace BrinoZo
         {
             if (nameSpace != null)
             {
-                _nameSpace = (XNamespace)nameSpace;
+                _nameSpace = nameSpace;
             }
 
             // With no namespace given, _nameSpace stays null and the element name has no

@@ -290,7 +290,7 @@ namespace BrinoZo
         /// </summary>
         internal static ConnectivityState MappingState(WlanInterfaceState rawStates)
         {
-            ConnectivityState state = ConnectivityState.UNKNOWN; ;
+            ConnectivityState state = ConnectivityState.UNKNOWN;
             switch (rawStates)
             {
                 case WlanInterfaceState.Connected:

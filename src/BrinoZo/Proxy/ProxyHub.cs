@@ -160,10 +160,9 @@ namespace BrinoZo.Proxy
             // if select a WIRELESS network card, only remove all other WIRELESS ssid config but save WIRED config
 
             var update = new List<ProxyConfig>();
-            bool isWiredProxy = false;
             // Whether the batch is wired is taken from the first item only. A mixed list is
             // treated as all wired or all wireless.
-            isWiredProxy = proxyConfigs.First().UseWiredProxy;
+            bool isWiredProxy = proxyConfigs.First().UseWiredProxy;
 
             if ((proxyConfigs != null) &&  proxyConfigs.Any())
             {

@@ -618,14 +618,14 @@ namespace ServiceOS.NetworkSvc
                     }
                     catch (Exception)
                     {
-                        utilities.Utils.Log.Error("Failed to retrieve Wifi networks.");
+                        Log.Error("Failed to retrieve Wifi networks.");
                         return null;
                     }
                 }
             }
             catch (Exception)
             {
-                utilities.Utils.Log.Error("Failed to GetFirstScanableWirelessInterface.");
+                Log.Error("Failed to GetFirstScanableWirelessInterface.");
             }
             return null;
         }

@@ -251,8 +251,7 @@ namespace ServiceOS.NetworkSvc
             // no matched driver keeps a null Version and returns the rest.
             if (System.IO.File.Exists(di.Path))
             {
-                var f = System.Diagnostics.FileVersionInfo.GetVersionInfo(di.Path);
-                di.Version = f.FileVersion;
+                di.Version = System.Diagnostics.FileVersionInfo.GetVersionInfo(di.Path).FileVersion;
             }
 
             return di;
