@@ -622,7 +622,7 @@ namespace BrinoZo
             {
                 return null;
             }
-            // Four characters are inserted before each step, so each new colon lands three
+            // Each insert moves the later characters along by one, so each new colon lands three
             // characters after the previous one. For 001122334455 the insert positions are 2, 5,
             // 8, 11 and 14, which gives 00:11:22:33:44:55. This assumes exactly 12 hex characters.
             for (int i = 1; i < 6; i++)
